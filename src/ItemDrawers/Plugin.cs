@@ -81,6 +81,6 @@ public class ItemDrawersPlugin : BaseUnityPlugin
     private void OnDestroy()
     {
         _watcher?.Dispose();
-        _harmony?.UnpatchSelf();
+        _harmony?.UnpatchAll(_harmony.Id);
     }
 }

@@ -221,7 +221,7 @@ internal sealed class LedgerPanel : MonoBehaviour
         continue;
       }
       int put = DrawerNetwork.Deposit(item.m_dropPrefab.name, ItemInfo.DataKey(item), item.m_stack, Center,
-        ModConfig.LedgerRange.Value, byKeyOnly: false, Delivery.Return);
+        ModConfig.LedgerRange.Value, useFree: false, Delivery.Return);
       if (put > 0)
       {
         inventory.RemoveItem(item, put);
@@ -254,7 +254,7 @@ internal sealed class LedgerPanel : MonoBehaviour
       return;
     }
     int put = DrawerNetwork.Deposit(item.m_dropPrefab.name, ItemInfo.DataKey(item), item.m_stack, _instance.Center,
-      ModConfig.LedgerRange.Value, byKeyOnly: true, Delivery.Return);
+      ModConfig.LedgerRange.Value, useFree: true, Delivery.Return);
     if (put <= 0)
     {
       player.Message(MessageHud.MessageType.Center, "No room for it in the drawers");
