@@ -50,7 +50,7 @@ namespace TMPro
     /// <summary>The text in the world; its mesh renderer holds the sorting order.</summary>
     public class TextMeshPro : TMP_Text
     {
-        public new Renderer renderer => GetComponent<MeshRenderer>() ?? gameObject.AddComponent<MeshRenderer>();
+        public Renderer renderer => GetComponent<MeshRenderer>() ?? gameObject.AddComponent<MeshRenderer>();
     }
 
     [RequireComponent(typeof(RectTransform))]
