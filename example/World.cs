@@ -136,8 +136,10 @@ namespace ItemDrawers.Example
 
         private static GameObject Prefab(string name, params System.Type[] components)
         {
-            var prefab = new GameObject(name, components);
+            // Under the inactive holder before any component is added: prefabs never wake.
+            var prefab = new GameObject(name);
             prefab.transform.SetParent(_prefabs.transform, false);
+            foreach (System.Type type in components) prefab.AddComponent(type);
             return prefab;
         }
 

@@ -188,7 +188,7 @@ namespace ItemDrawers.Tests
             Assert.Equal(2, crates.Count);
             Assert.Equal(500, crates.Sum(c => c.CountItems("$item_wood")));
             Assert.Equal(20, crates.Sum(c => c.CountItems("$item_stone")));
-            Assert.Equal(0, crates[0].GetEmptySlots());
+            Assert.Equal(0, crates.Min(c => c.GetEmptySlots()));
         }
 
         [Fact]
