@@ -26,8 +26,6 @@ namespace UnityEngine
 
         internal bool IsDestroyed => _destroyed;
 
-        public int GetInstanceID() => m_instanceId;
-
         public override string ToString() => name;
 
         public static bool operator ==(Object a, Object b)
@@ -98,8 +96,6 @@ namespace UnityEngine
 
         public int layer;
         public string tag = "Untagged";
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name) : this(name, Array.Empty<Type>()) { }
 
@@ -253,7 +249,6 @@ namespace UnityEngine
         public GameObject gameObject => m_gameObject;
         public Transform transform => m_gameObject.transform;
         public override string name { get => m_gameObject.name; set => m_gameObject.name = value; }
-        public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
@@ -457,7 +452,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
         public static void LogException(Exception e) => Console.WriteLine("[Error  :Unity] " + e);
     }
 

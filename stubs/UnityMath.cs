@@ -136,8 +136,6 @@ namespace UnityEngine
 
         private float this[int row, int column] => m == null ? (row == column ? 1f : 0f) : m[row * 4 + column];
 
-        public static Matrix4x4 identity => new Matrix4x4(new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
-
         public static Matrix4x4 Translate(Vector3 v) => new Matrix4x4(new float[] { 1, 0, 0, v.x, 0, 1, 0, v.y, 0, 0, 1, v.z, 0, 0, 0, 1 });
 
         public static Matrix4x4 Scale(Vector3 v) => new Matrix4x4(new float[] { v.x, 0, 0, 0, 0, v.y, 0, 0, 0, 0, v.z, 0, 0, 0, 0, 1 });

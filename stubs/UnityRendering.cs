@@ -78,8 +78,6 @@ namespace UnityEngine
         public bool HasProperty(int id) => _properties.ContainsKey(id);
         public void SetFloat(int id, float value) => _properties[id] = value;
         public void SetFloat(string name, float value) => SetFloat(PropertyToID(name), value);
-        public float GetFloat(int id) => _properties.TryGetValue(id, out object v) ? (float)v : 0f;
-        public float GetFloat(string name) => GetFloat(PropertyToID(name));
         public void SetColor(int id, Color value) => _properties[id] = value;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
@@ -94,12 +92,9 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         private readonly Color[] _pixels;
-        public readonly int width, height;
 
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
-            this.width = width;
-            this.height = height;
             _pixels = new Color[width * height];
         }
 
@@ -131,14 +126,10 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
         public Bounds bounds { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) => new Sprite
         {
-            texture = texture,
-            rect = rect,
             bounds = new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f)),
         };
     }
@@ -146,19 +137,15 @@ namespace UnityEngine
     public class Mesh : Object
     {
         private readonly List<Vector3> _vertices = new List<Vector3>();
-        private readonly List<int> _triangles = new List<int>();
 
         public IndexFormat indexFormat;
         public Color32[] colors32;
         public Bounds bounds;
 
-        public Vector3[] vertices => _vertices.ToArray();
-        public int[] triangles => _triangles.ToArray();
-
         public void SetVertices(List<Vector3> vertices) { _vertices.Clear(); _vertices.AddRange(vertices); }
         public void SetNormals(List<Vector3> normals) { }
         public void SetUVs(int channel, List<Vector2> uvs) { }
-        public void SetTriangles(List<int> triangles, int submesh) { _triangles.Clear(); _triangles.AddRange(triangles); }
+        public void SetTriangles(List<int> triangles, int submesh) { }
         public void RecalculateTangents() { }
 
         public void RecalculateBounds()

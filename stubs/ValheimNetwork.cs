@@ -47,10 +47,8 @@ public class ZPackage
     public ZPackage(string base64) : this(Convert.FromBase64String(base64)) { }
 
     public void Write(int value) => _writer.Write(value);
-    public void Write(long value) => _writer.Write(value);
     public void Write(string value) => _writer.Write(value ?? string.Empty);
     public int ReadInt() => _reader.ReadInt32();
-    public long ReadLong() => _reader.ReadInt64();
     public string ReadString() => _reader.ReadString();
     public void SetPos(int position) => _stream.Position = position;
     public byte[] GetArray() => _stream.ToArray();
