@@ -74,8 +74,6 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)Cloner.Clone(original, null, false, position, rotation);
-
-        public static T[] FindObjectsOfType<T>() where T : Object => s_live.OfType<T>().ToArray();
     }
 
     [AttributeUsage(AttributeTargets.Field)]
@@ -350,8 +348,6 @@ namespace UnityEngine
         public Vector3 lossyScale => m_parent is null ? m_LocalScale : Vector3.Scale(m_parent.lossyScale, m_LocalScale);
 
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public Matrix4x4 localToWorldMatrix
         {

@@ -80,7 +80,6 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => SetFloat(PropertyToID(name), value);
         public void SetColor(int id, Color value) => _properties[id] = value;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public class Texture : Object

@@ -172,7 +172,7 @@ namespace ItemDrawers.Tests
             finally { ModConfig.TakeOneKey.Value = KeyCode.LeftControl; }
         }
 
-        private static List<Inventory> Crates() => Object.FindObjectsOfType<Container>()
+        private static List<Inventory> Crates() => Resources.FindObjectsOfTypeAll<Container>()
             .Where(c => c.gameObject.activeInHierarchy && c.name == "CargoCrate(Clone)").Select(c => c.GetInventory()).ToList();
 
         [Fact]
@@ -202,7 +202,7 @@ namespace ItemDrawers.Tests
                 Drawer drawer = Game.Place("velsavik_drawer_wood_x1", Front);
                 Game.Fill(drawer, "Wood", 120);
                 drawer.GetComponent<WearNTear>().Remove();
-                List<ItemDrop> drops = Object.FindObjectsOfType<ItemDrop>().Where(d => d.gameObject.activeInHierarchy).ToList();
+                List<ItemDrop> drops = Resources.FindObjectsOfTypeAll<ItemDrop>().Where(d => d.gameObject.activeInHierarchy).ToList();
                 Assert.Equal(new[] { 20, 50, 50 }, drops.Select(d => d.m_itemData.m_stack).OrderBy(n => n));
                 Assert.All(drops, d => Assert.Equal("Wood", d.m_itemData.m_dropPrefab.name));
                 Assert.Empty(Crates());

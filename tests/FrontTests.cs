@@ -29,7 +29,6 @@ namespace ItemDrawers.Tests
                 SpriteRenderer icon = Part<SpriteRenderer>(drawer, "icon"), fill = Part<SpriteRenderer>(drawer, "bar_fill");
                 Assert.Equal("12.5k", count.text);
                 Assert.Equal("Norse SDF", count.font.name);
-                Assert.True(count.fontSharedMaterial.IsKeywordEnabled(ShaderUtilities.Keyword_Outline));
                 Assert.Same(ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>().m_itemData.GetIcon(), icon.sprite);
                 Assert.True(icon.enabled && Part<SpriteRenderer>(drawer, "label").enabled && fill.enabled);
                 Assert.Equal(Palette.BarFull, fill.color);

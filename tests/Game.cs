@@ -38,7 +38,7 @@ namespace ItemDrawers.Tests
         {
             LedgerPanel.Close();
             InventoryGui.instance.Hide();
-            foreach (var o in UnityEngine.Object.FindObjectsOfType<Component>()
+            foreach (var o in Resources.FindObjectsOfTypeAll<Component>()
                 .Where(c => c.gameObject.activeInHierarchy && (c is Drawer || c is Ledger || c is ItemDrop || c is PrivateArea || c is Container))
                 .Select(c => c.gameObject).Distinct().ToList())
                 UnityEngine.Object.Destroy(o);

@@ -72,7 +72,7 @@ namespace ItemDrawers.Tests
             Game.Fill(drawer, "Wood", 100);
             Zdo(drawer).SetOwner(88);
             drawer.GetComponent<WearNTear>().Remove();
-            Container crate = Object.FindObjectsOfType<Container>().Single(c => c.gameObject.activeInHierarchy && c.name == "CargoCrate(Clone)");
+            Container crate = Resources.FindObjectsOfTypeAll<Container>().Single(c => c.gameObject.activeInHierarchy && c.name == "CargoCrate(Clone)");
             Assert.Equal(100, crate.GetInventory().CountItems("$item_wood"));
         }
 
@@ -117,7 +117,7 @@ namespace ItemDrawers.Tests
         public void J16_a_client_applies_the_servers_settings_in_memory_until_it_leaves()
         {
             Game.Reset();
-            GameObject game = Object.FindObjectsOfType<ConfigSync>().Single().gameObject;
+            GameObject game = Resources.FindObjectsOfTypeAll<ConfigSync>().Single().gameObject;
             ZNet.instance.m_isServer = false;
             ZNet.instance.m_serverPeer = new ZNetPeer(1);
             try

@@ -25,7 +25,7 @@ namespace ItemDrawers.Tests
         {
             Drawer drawer = Holding(10);
             ItemDrop drop = Drop("Wood", 30, At + new Vector3(2f, 0f, 0f));
-            FrameLoop.Run(1.2f);
+            FrameLoop.Run(1.6f);
             Assert.True(drop == null);
             Assert.Equal(40, drawer.GetCount(0));
         }

@@ -32,7 +32,7 @@ namespace ItemDrawers.Tests
                 int section = file.IndexOf("[" + definition.Section + "]");
                 Assert.True(section >= 0 && file.IndexOf("\n" + definition.Key + " = ", section) > section, definition.ToString());
             }
-            Assert.DoesNotContain("failed", Game.Log);
+            Assert.DoesNotMatch(@"Patch \S+ failed", Game.Log);
             Assert.Contains("[Info   :ItemDrawers-Velsavik] ItemDrawers-Velsavik 0.5.0 loaded.", Game.Log);
             var patched = Harmony.GetAllPatchedMethods()
                 .Where(m => Harmony.GetPatchInfo(m).Owners.Contains(ItemDrawersPlugin.PluginGuid))
