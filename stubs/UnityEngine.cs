@@ -249,7 +249,6 @@ namespace UnityEngine
         public override string name { get => m_gameObject.name; set => m_gameObject.name = value; }
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
         public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
@@ -325,7 +324,7 @@ namespace UnityEngine
             foreach (Transform child in m_children) child.m_parent = this;
         }
 
-        public Transform parent { get => m_parent; set => SetParent(value, true); }
+        public Transform parent => m_parent;
         public int childCount => m_children.Count;
         public Transform GetChild(int index) => m_children[index];
 
@@ -368,8 +367,6 @@ namespace UnityEngine
                 return m_parent is null ? inverse : inverse * m_parent.worldToLocalMatrix;
             }
         }
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
