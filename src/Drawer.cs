@@ -288,7 +288,7 @@ namespace ItemDrawers
             Inventory inventory = player!.GetInventory();
             int room = ItemInfo.Room(inventory, drop);
             int given = Mathf.Min(amount, room);
-            ItemInfo.Give(inventory, drop, given, data);
+            given -= ItemInfo.Give(inventory, drop, given, data);
             // Whatever does not fit in the inventory is dropped at the player: nothing is lost.
             if (amount > given) DropStacks(drop, data, amount - given, player.transform.position + Vector3.up);
             string name = drop.m_itemData.m_shared.m_name;

@@ -136,7 +136,8 @@ internal static class ItemInfo
     }
 
     /// <summary>Hands <paramref name="amount"/> back as full stacks.</summary>
-    internal static void Give(Inventory inventory, ItemDrop drop, int amount, string data)
+    /// <returns>The amount the inventory did not take.</returns>
+    internal static int Give(Inventory inventory, ItemDrop drop, int amount, string data)
     {
         int stackSize = drop.m_itemData.m_shared.m_maxStackSize;
         while (amount > 0)
@@ -145,11 +146,12 @@ internal static class ItemInfo
             if (!inventory.AddItem(NewStack(drop, take, data)))
             {
                 ItemDrawersPlugin.Log.LogWarning($"Could not add {take} {drop.name} to the inventory.");
-                return;
+                return amount;
             }
 
             amount -= take;
         }
+        return 0;
     }
 
     /// <summary>Everything the player carries that would stack into the same drawer.</summary>

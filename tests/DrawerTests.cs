@@ -237,6 +237,14 @@ namespace ItemDrawers.Tests
             Assert.Equal("7", back.m_customData["batch"]);
             Game.Inventory.AddItem(World.Stack("Resin", 4));
             Assert.Equal(2, Game.Inventory.GetAllItems().Count);
+
+            // No free slot, only a plain stack with room: the marked ones are dropped at the player, not lost.
+            Assert.True(Game.Slot(drawer).UseItem(Game.Player, back));
+            for (int i = 0; i < 31; i++) Game.Give("Stone", 50);
+            Assert.True(Game.Slot(drawer).Interact(Game.Player, false, false));
+            ItemDrop dropped = Assert.Single(Resources.FindObjectsOfTypeAll<ItemDrop>(), d => d.gameObject.activeInHierarchy);
+            Assert.Equal(30, dropped.m_itemData.m_stack);
+            Assert.Equal("Velsa", dropped.m_itemData.m_customData["maker"]);
         }
     }
 }
