@@ -7,7 +7,7 @@ using UnityEngine;
 namespace ItemDrawers
 {
     /// <summary>
-    /// The dedicated server's settings are applied to the players, so one admin decides the rate, the stack sizes, the tabs and the hunger.
+    /// The dedicated server's settings are applied to the players, so one admin decides the stack sizes, the ranges and the costs.
     /// </summary>
     internal class ConfigSync : MonoBehaviour
     {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
 using UnityEngine;
-using static ItemDrawers.DrawerPrefabs;
 
 namespace ItemDrawers
 {

@@ -73,7 +73,7 @@ namespace ItemDrawers
             if (!_helloSent || others.Any(id => !_knownPlayers.Contains(id)))
             {
                 _helloSent = true;
-                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcHello, "0.5.0");
+                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcHello, ItemDrawersPlugin.PluginVersion);
             }
             _knownPlayers.Clear();
             _knownPlayers.UnionWith(others);
@@ -84,9 +84,9 @@ namespace ItemDrawers
 
                 if (Versions.TryGetValue(id, out string version))
                 {
-                    if (version != "0.5.0")
+                    if (version != ItemDrawersPlugin.PluginVersion)
                     {
-                        Warn(id, "has ItemDrawers-Velsavik " + version + " instead of 0.5.0: the drawers may not work right near them.");
+                        Warn(id, "has ItemDrawers-Velsavik " + version + " instead of " + ItemDrawersPlugin.PluginVersion + ": the drawers may not work right near them.");
                     }
                 }
                 else if (!_firstSeen.TryGetValue(id, out float seen))

@@ -9,7 +9,7 @@ using UnityEngine;
 namespace ItemDrawers;
 
 [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
-[BepInDependency("com.jotunn.jotunn", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(BuildCategory.JotunnGuid, BepInDependency.DependencyFlags.SoftDependency)]
 [BepInProcess("valheim.exe")]
 [BepInProcess("valheim_server.exe")]
 public class ItemDrawersPlugin : BaseUnityPlugin
