@@ -59,7 +59,7 @@ namespace ItemDrawers
             _nview.Register<ZPackage>(RpcChange, RPC_Change);
             _nview.Register<ZPackage>(RpcGive, RPC_Give);
             WearNTear? wear = GetComponent<WearNTear>();
-            if (wear != null) wear.m_onDestroyed = (System.Action)System.Delegate.Combine(wear.m_onDestroyed, new System.Action(OnDestroyed));
+            if (wear != null) wear.m_onDestroyed += OnDestroyed;
             BuildFaces();
         }
 

@@ -96,12 +96,12 @@ internal sealed class DrawerFace
             h = cell.y;
         // World-metres -> local units: dividing by the scale keeps every distance and height,
         // including FrontDistance, constant in the world.
-        float D = ModConfig.FrontDistance.Value / 100f / Mathf.Max(scale, 0.1f);
+        float distance = ModConfig.FrontDistance.Value / 100f / Mathf.Max(scale, 0.1f);
 
         // Small depth steps keep the layers in a fixed order.
-        float thin = Mathf.Max(0.002f, D - 0.004f);
-        float mid = D;
-        float top = D + 0.002f;
+        float thin = Mathf.Max(0.002f, distance - 0.004f);
+        float mid = distance;
+        float top = distance + 0.002f;
 
         // --- picture ---------------------------------------------------------------------------
         face._iconSize = Mathf.Min(w, h) * ModConfig.PictureSize.Value;

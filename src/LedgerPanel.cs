@@ -291,14 +291,14 @@ internal sealed class LedgerPanel : MonoBehaviour
 
     // The container background, with a dark overlay as fallback.
     Image bg = root.AddComponent<Image>();
-    Image source2 = source.GetComponent<Image>();
-    if (source2 != null && source2.sprite != null)
+    Image sourceImage = source.GetComponent<Image>();
+    if (sourceImage != null && sourceImage.sprite != null)
     {
-      bg.sprite = source2.sprite;
-      bg.type = source2.type;
-      bg.color = source2.color;
-      bg.material = source2.material;
-      bg.pixelsPerUnitMultiplier = source2.pixelsPerUnitMultiplier;
+      bg.sprite = sourceImage.sprite;
+      bg.type = sourceImage.type;
+      bg.color = sourceImage.color;
+      bg.material = sourceImage.material;
+      bg.pixelsPerUnitMultiplier = sourceImage.pixelsPerUnitMultiplier;
     }
     else
     {
@@ -452,10 +452,8 @@ internal sealed class LedgerPanel : MonoBehaviour
     UIInputHandler input = go.GetComponentInChildren<UIInputHandler>();
     if (input != null)
     {
-      input.m_onLeftDown = (Action<UIInputHandler>)System.Delegate.Combine(input.m_onLeftDown,
-        new Action<UIInputHandler>(_ => OnTileClicked(tile, right: false)));
-      input.m_onRightDown = (Action<UIInputHandler>)System.Delegate.Combine(input.m_onRightDown,
-        new Action<UIInputHandler>(_ => OnTileClicked(tile, right: true)));
+      input.m_onLeftDown += _ => OnTileClicked(tile, right: false);
+      input.m_onRightDown += _ => OnTileClicked(tile, right: true);
     }
     return tile;
   }

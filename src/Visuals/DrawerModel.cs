@@ -96,8 +96,8 @@ namespace ItemDrawers.Visuals
 
             // The grid dividing the opening into cells.
             float innerW = open, innerH = open;
-            if (layout.Rows == 2) frame.Box(new Vector3(0f, 0.5f, Front - 0.025f), new Vector3(innerW, 0.05f, 0.05f));
-            if (layout.Columns == 2) frame.Box(new Vector3(0f, 0.5f, Front - 0.025f), new Vector3(0.05f, innerH, 0.05f));
+            if (layout.Rows == 2) frame.Box(new Vector3(0f, 0.5f, Front - 0.025f), new Vector3(innerW, Divider, 0.05f));
+            if (layout.Columns == 2) frame.Box(new Vector3(0f, 0.5f, Front - 0.025f), new Vector3(Divider, innerH, 0.05f));
 
             float cellW = (innerW - (layout.Columns - 1) * Divider) / layout.Columns;
             float cellH = (innerH - (layout.Rows - 1) * Divider) / layout.Rows;

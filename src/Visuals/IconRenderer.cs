@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering;
 
@@ -55,7 +56,7 @@ namespace ItemDrawers.Visuals
                 var renderers = studio.GetComponentsInChildren<Renderer>();
                 if (renderers.Length == 0) return null;
                 var bounds = renderers[0].bounds;
-                foreach (var r in System.Linq.Enumerable.Skip(renderers, 1)) bounds.Encapsulate(r.bounds);
+                foreach (var r in renderers.Skip(1)) bounds.Encapsulate(r.bounds);
 
                 target = new RenderTexture(Size, Size, 24, RenderTextureFormat.ARGB32) { antiAliasing = 4 };
 
@@ -96,7 +97,7 @@ namespace ItemDrawers.Visuals
 
                 // Count pixels with real coverage rather than any non-zero alpha, so a few
                 // blended edge pixels alone do not pass as an icon.
-                int drawn = System.Linq.Enumerable.Count(icon.GetPixels32(), p => p.a > 16);
+                int drawn = icon.GetPixels32().Count(p => p.a > 16);
                 if (drawn <= Size * Size / 50)
                 {
                     ItemDrawersPlugin.Log.LogWarning($"Icon for '{prefab.name}' came out empty: keeping the previous icon.");

@@ -129,12 +129,11 @@ internal sealed class MeshBuilder
 		_vertices.Add(center);
 		_normals.Add(Vector3.forward);
 		_uvs.Add(new Vector2(0.5f, 0.5f) * uvScale);
-		Vector3 point = default;
 
 		for (int i = 0; i <= segments; i++)
 		{
 			float angle = Mathf.PI * 2f * i / segments;
-			point = new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0f);
+			Vector3 point = new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0f);
 			_vertices.Add(center + point * radius);
 			_normals.Add(Vector3.forward);
 			_uvs.Add(new Vector2(0.5f + point.x * 0.5f, 0.5f + point.y * 0.5f) * uvScale);
@@ -198,14 +197,13 @@ internal sealed class MeshBuilder
 	internal void Sphere(Vector3 center, float radius, int rings, int segments, float uTiles)
 	{
 		int start = _vertices.Count;
-		Vector3 normal = default;
 		for (int r = 0; r <= rings; r++)
 		{
 			float phi = Mathf.PI * r / rings;
 			for (int s = 0; s <= segments; s++)
 			{
 				float theta = Mathf.PI * 2f * s / segments;
-				normal = new Vector3(Mathf.Sin(phi) * Mathf.Cos(theta), Mathf.Cos(phi),
+				Vector3 normal = new Vector3(Mathf.Sin(phi) * Mathf.Cos(theta), Mathf.Cos(phi),
 					Mathf.Sin(phi) * Mathf.Sin(theta));
 				_vertices.Add(center + normal * radius);
 				_normals.Add(normal);
@@ -295,8 +293,7 @@ internal sealed class MeshBuilder
 
 	private static Vector2 Planar(Vector3 p, Vector3 normal)
 	{
-		Vector3 abs = default;
-		abs = new Vector3(Mathf.Abs(normal.x), Mathf.Abs(normal.y), Mathf.Abs(normal.z));
+		Vector3 abs = new Vector3(Mathf.Abs(normal.x), Mathf.Abs(normal.y), Mathf.Abs(normal.z));
 		if (abs.y >= abs.x && abs.y >= abs.z) return new Vector2(p.x, p.z);
 		return abs.x >= abs.z ? new Vector2(p.z, p.y) : new Vector2(p.x, p.y);
 	}
@@ -312,8 +309,7 @@ internal sealed class MeshBuilder
 		for (int i = 0; i < 4; i++) _normals.Add(normal);
 		float uLength = u.magnitude * 2f;
 		float vLength = v.magnitude * 2f;
-		Vector2 offset = default;
-		offset = new Vector2(center.x + center.z, center.y);
+		Vector2 offset = new Vector2(center.x + center.z, center.y);
 		_uvs.Add(offset);
 		_uvs.Add(offset + new Vector2(uLength, 0f));
 		_uvs.Add(offset + new Vector2(uLength, vLength));
